@@ -105,10 +105,10 @@ public class MailIndexTests
         using var con = OpenDb(Path.Combine(Directory.CreateTempSubdirectory().FullName, "mail.db"));
         Insert(con, 1, "m1", "seen");
         Insert(con, 2, "m2", "gone");
+        var ctxType = typeof(MailIndex).GetNestedType("Ctx", BindingFlags.NonPublic)!;
 
         foreach (int errors in new[] { 1, 0 })
         {
-            var ctxType = typeof(MailIndex).GetNestedType("Ctx", BindingFlags.NonPublic)!;
             var ctx = Activator.CreateInstance(ctxType)!;
             var result = new SyncResult { Errors = errors };
             using var tx = con.BeginTransaction();
