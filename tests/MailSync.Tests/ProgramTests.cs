@@ -54,7 +54,7 @@ public class ProgramTests
         var outlook = Process.Start(Path.Combine(RepoRoot(), "stubs", "OUTLOOK"))!;
         try
         {
-            (code, output) = Run(home);
+            (code, _) = Run(home);
         }
         finally
         {
