@@ -71,6 +71,11 @@ public static class MailIndex
         /// mails or its subfolders.
         /// </summary>
         public HashSet<string> Excluded = new(); // 同期対象外のフォルダのEntryID
+        /// <summary>
+        /// Keys SyncFolder has met so far in this pass, in any mode; only the first copy of a mail
+        /// may rewrite its row's location.
+        /// </summary>
+        public HashSet<string> Met = new();
         public string SentId = "";               // 送信済みフォルダのEntryID
     }
 
@@ -242,168 +247,187 @@ public static class MailIndex
         // ReceivedTime, matching the first choice GetItemDate makes.
         object items = folder.GetType().InvokeMember("Items",
             System.Reflection.BindingFlags.GetProperty, null, folder, null)!;
-        // ReceivedTimeは新しい順に並べる。直近同期ではCutoff（1日前）より古くなったら、残りは見なくてよい。
-        items.GetType().InvokeMember("Sort", System.Reflection.BindingFlags.InvokeMethod, null,
-            items, new object[] { isSent ? "[SentOn]" : "[ReceivedTime]", true });
-        int scanned = 0, added = 0, updated = 0, skipped = 0;
-
-        foreach (var item in (System.Collections.IEnumerable)items)
+        // Released in the finally below, so a failure while sorting or reading a mail does not
+        // leave the folder's Items object referenced for the rest of the run.
+        try
         {
-            // Items whose Class is not 43 are passed over without touching any counter or the Seen
-            // set.
-            if ((int)item.GetType().InvokeMember("Class", System.Reflection.BindingFlags.GetProperty, null, item, null)! != 43)
-                continue;
+            // ReceivedTimeは新しい順に並べる。直近同期ではCutoff（1日前）より古くなったら、残りは見なくてよい。
+            items.GetType().InvokeMember("Sort", System.Reflection.BindingFlags.InvokeMethod, null,
+                items, new object[] { isSent ? "[SentOn]" : "[ReceivedTime]", true });
+            int scanned = 0, added = 0, updated = 0, skipped = 0;
 
-            DateTime itemDate = GetItemDate(item, isSent);
-            // Because of the newest-first sort, the first item older than the cutoff ends this
-            // folder's loop instead of being skipped alone.
-            if (ctx.Mode == SyncMode.Recent && itemDate < ctx.Cutoff)
-                break;
-            // Counts every mail reaching this point, including the known mail that stops an
-            // incremental pass.
-            scanned++;
-
-            // Mails without a readable Message-ID are keyed by their EntryID; the EID: prefix
-            // keeps these keys apart from real Message-IDs in the unique message_id column.
-            string msgId = GetMessageId(item);
-            if (string.IsNullOrEmpty(msgId)) msgId = "EID:" + (string)item.GetType()
-                .InvokeMember("EntryID", System.Reflection.BindingFlags.GetProperty, null, item, null)!;
-            // Added before the lookup, so both known and new mails count as present for
-            // DeleteMissing.
-            ctx.Seen?.Add(msgId);
-
-            // 既に載っているメールは、場所の情報（フォルダ・EntryID・StoreID）が変わっていたら直す
-            using (var findCmd = ctx.Con.CreateCommand())
+            foreach (var item in (System.Collections.IEnumerable)items)
             {
-                findCmd.Transaction = ctx.Tx;
-                findCmd.CommandText = "SELECT id, entry_id, store_id, folder FROM mails WHERE message_id = $mid LIMIT 1;";
-                findCmd.Parameters.Add("$mid", SqliteType.Text).Value = msgId;
-                // -1 marks no match, since rowids that SQLite assigns to an INTEGER PRIMARY KEY
-                // start at 1.
-                long existingId = -1;
-                string curEntryId = "", curStoreId = "", curFolder = "";
-                using (var r = findCmd.ExecuteReader())
+                try
                 {
-                    if (r.Read())
-                    {
-                        existingId = r.GetInt64(0);
-                        curEntryId = r.GetString(1);
-                        curStoreId = r.GetString(2);
-                        curFolder = r.GetString(3);
-                    }
-                }
+                    // Items whose Class is not 43 are passed over without touching any counter or the Seen
+                    // set.
+                    if ((int)item.GetType().InvokeMember("Class", System.Reflection.BindingFlags.GetProperty, null, item, null)! != 43)
+                        continue;
 
-                if (existingId >= 0)
-                {
-                    // Example: newest-first mails N3 and N2 are new and N1 is indexed; N3 and N2
-                    // are added, N1 counts as scanned and skipped, and the loop ends, so older
-                    // mail in the folder is not read in this mode.
-                    if (ctx.Mode == SyncMode.Incremental)
-                    {
-                        // 新しい順に見ているので、既に載っているメールに着いたら残りは見ない
-                        skipped++;
+                    DateTime itemDate = GetItemDate(item, isSent);
+                    // Because of the newest-first sort, the first item older than the cutoff ends this
+                    // folder's loop instead of being skipped alone.
+                    if (ctx.Mode == SyncMode.Recent && itemDate < ctx.Cutoff)
                         break;
-                    }
-                    else
+                    // Counts every mail reaching this point, including the known mail that stops an
+                    // incremental pass.
+                    scanned++;
+
+                    // Mails without a readable Message-ID are keyed by their EntryID; the EID: prefix
+                    // keeps these keys apart from real Message-IDs in the unique message_id column.
+                    string msgId = GetMessageId(item);
+                    if (string.IsNullOrEmpty(msgId)) msgId = "EID:" + (string)item.GetType()
+                        .InvokeMember("EntryID", System.Reflection.BindingFlags.GetProperty, null, item, null)!;
+                    // Added before the lookup, so both known and new mails count as present for
+                    // DeleteMissing.
+                    ctx.Seen?.Add(msgId);
+                    // False for a later copy of a mail already met in this pass, such as one sent to
+                    // oneself that sits in both Sent and Inbox; that copy leaves the row where it is.
+                    bool firstCopy = ctx.Met.Add(msgId);
+
+                    // 既に載っているメールは、場所の情報（フォルダ・EntryID・StoreID）が変わっていたら直す
+                    using (var findCmd = ctx.Con.CreateCommand())
                     {
-                        string curEid = (string)item.GetType().InvokeMember("EntryID",
-                            System.Reflection.BindingFlags.GetProperty, null, item, null)!;
-                        // Any of the three differing means the mail moved or its store changed;
-                        // only the location columns are rewritten, and mails_fts stays as is
-                        // because it holds none of them.
-                        if (curEid != curEntryId || storeId != curStoreId || path != curFolder)
+                        findCmd.Transaction = ctx.Tx;
+                        findCmd.CommandText = "SELECT id, entry_id, store_id, folder FROM mails WHERE message_id = $mid LIMIT 1;";
+                        findCmd.Parameters.Add("$mid", SqliteType.Text).Value = msgId;
+                        // -1 marks no match, since rowids that SQLite assigns to an INTEGER PRIMARY KEY
+                        // start at 1.
+                        long existingId = -1;
+                        string curEntryId = "", curStoreId = "", curFolder = "";
+                        using (var r = findCmd.ExecuteReader())
                         {
-                            ctx.Log($"  更新: {(string)(item.GetType().InvokeMember("Subject", System.Reflection.BindingFlags.GetProperty, null, item, null) ?? "")}" +
-                                $" | 旧フォルダ:[{curFolder}] 新フォルダ:[{path}] | EntryID変更:{curEid != curEntryId}" +
-                                $" | StoreID変更:{storeId != curStoreId}");
-                            using var updCmd = ctx.Con.CreateCommand();
-                            updCmd.Transaction = ctx.Tx;
-                            updCmd.CommandText = "UPDATE mails SET entry_id = $eid, store_id = $sid, folder = $folder WHERE id = $id;";
-                            updCmd.Parameters.Add("$eid", SqliteType.Text).Value = curEid;
-                            updCmd.Parameters.Add("$sid", SqliteType.Text).Value = storeId;
-                            updCmd.Parameters.Add("$folder", SqliteType.Text).Value = path;
-                            updCmd.Parameters.Add("$id", SqliteType.Integer).Value = existingId;
-                            updCmd.ExecuteNonQuery();
-                            updated++;
+                            if (r.Read())
+                            {
+                                existingId = r.GetInt64(0);
+                                curEntryId = r.GetString(1);
+                                curStoreId = r.GetString(2);
+                                curFolder = r.GetString(3);
+                            }
+                        }
+
+                        if (existingId >= 0)
+                        {
+                            // Example: newest-first mails N3 and N2 are new and N1 is indexed; N3 and N2
+                            // are added, N1 counts as scanned and skipped, and the loop ends, so older
+                            // mail in the folder is not read in this mode.
+                            if (ctx.Mode == SyncMode.Incremental)
+                            {
+                                // 新しい順に見ているので、既に載っているメールに着いたら残りは見ない
+                                skipped++;
+                                break;
+                            }
+                            else
+                            {
+                                string curEid = (string)item.GetType().InvokeMember("EntryID",
+                                    System.Reflection.BindingFlags.GetProperty, null, item, null)!;
+                                // For the first copy in this pass, any of the three differing means the
+                                // mail moved or its store changed; only the location columns are
+                                // rewritten, and mails_fts stays as is because it holds none of them.
+                                if (firstCopy && (curEid != curEntryId || storeId != curStoreId || path != curFolder))
+                                {
+                                    ctx.Log($"  更新: {(string)(item.GetType().InvokeMember("Subject", System.Reflection.BindingFlags.GetProperty, null, item, null) ?? "")}" +
+                                        $" | 旧フォルダ:[{curFolder}] 新フォルダ:[{path}] | EntryID変更:{curEid != curEntryId}" +
+                                        $" | StoreID変更:{storeId != curStoreId}");
+                                    using var updCmd = ctx.Con.CreateCommand();
+                                    updCmd.Transaction = ctx.Tx;
+                                    updCmd.CommandText = "UPDATE mails SET entry_id = $eid, store_id = $sid, folder = $folder WHERE id = $id;";
+                                    updCmd.Parameters.Add("$eid", SqliteType.Text).Value = curEid;
+                                    updCmd.Parameters.Add("$sid", SqliteType.Text).Value = storeId;
+                                    updCmd.Parameters.Add("$folder", SqliteType.Text).Value = path;
+                                    updCmd.Parameters.Add("$id", SqliteType.Integer).Value = existingId;
+                                    updCmd.ExecuteNonQuery();
+                                    updated++;
+                                }
+                                else
+                                {
+                                    skipped++;
+                                }
+                            }
                         }
                         else
                         {
-                            skipped++;
+                            // Content fields are read only for new mails, so a known mail costs just the
+                            // lookup and one EntryID read.
+                            string entryId = (string)item.GetType().InvokeMember("EntryID",
+                                System.Reflection.BindingFlags.GetProperty, null, item, null)!;
+                            string senderName = (string)(item.GetType().InvokeMember("SenderName", System.Reflection.BindingFlags.GetProperty, null, item, null) ?? "");
+                            string senderEmail = GetSenderEmail(item);
+                            string subject = (string)(item.GetType().InvokeMember("Subject", System.Reflection.BindingFlags.GetProperty, null, item, null) ?? "");
+                            string body = GetBodyHead(item);
+                            string recipients = GetRecipients(item);
+
+                            using (var insCmd = ctx.Con.CreateCommand())
+                            {
+                                insCmd.Transaction = ctx.Tx;
+                                insCmd.CommandText = @"
+                        INSERT OR IGNORE INTO mails
+                            (message_id, entry_id, store_id, received, sender, sender_email, subject, body, folder, recipient)
+                        VALUES
+                            ($mid, $eid, $sid, $recv, $sender, $email, $subj, $body, $folder, $recipient);";
+                                insCmd.Parameters.Add("$mid", SqliteType.Text).Value = msgId;
+                                insCmd.Parameters.Add("$eid", SqliteType.Text).Value = entryId;
+                                insCmd.Parameters.Add("$sid", SqliteType.Text).Value = storeId;
+                                // Zero-padded 24-hour text, so string order matches time order and
+                                // idx_mails_received can serve range queries.
+                                insCmd.Parameters.Add("$recv", SqliteType.Text).Value = itemDate.ToString("yyyy-MM-dd HH:mm:ss");
+                                insCmd.Parameters.Add("$sender", SqliteType.Text).Value = senderName;
+                                insCmd.Parameters.Add("$email", SqliteType.Text).Value = senderEmail;
+                                insCmd.Parameters.Add("$subj", SqliteType.Text).Value = subject;
+                                insCmd.Parameters.Add("$body", SqliteType.Text).Value = body;
+                                insCmd.Parameters.Add("$folder", SqliteType.Text).Value = path;
+                                insCmd.Parameters.Add("$recipient", SqliteType.Text).Value = recipients;
+                                insCmd.ExecuteNonQuery();
+
+                                long newId;
+                                using (var idCmd = ctx.Con.CreateCommand())
+                                {
+                                    idCmd.Transaction = ctx.Tx;
+                                    // Returns the rowid just inserted on this connection; using it as the
+                                    // FTS rowid ties each mails_fts row to its mails row, and
+                                    // DeleteMissing deletes both by that shared id.
+                                    idCmd.CommandText = "SELECT last_insert_rowid();";
+                                    newId = Convert.ToInt64(idCmd.ExecuteScalar());
+                                }
+
+                                using var ftsCmd = ctx.Con.CreateCommand();
+                                ftsCmd.Transaction = ctx.Tx;
+                                ftsCmd.CommandText = @"
+                        INSERT INTO mails_fts (rowid, subject, sender, sender_email, body)
+                        VALUES ($rid, $subj, $sender, $email, $body);";
+                                ftsCmd.Parameters.Add("$rid", SqliteType.Integer).Value = newId;
+                                ftsCmd.Parameters.Add("$subj", SqliteType.Text).Value = subject;
+                                ftsCmd.Parameters.Add("$sender", SqliteType.Text).Value = senderName;
+                                ftsCmd.Parameters.Add("$email", SqliteType.Text).Value = senderEmail;
+                                ftsCmd.Parameters.Add("$body", SqliteType.Text).Value = body;
+                                ftsCmd.ExecuteNonQuery();
+                                added++;
+                            }
                         }
                     }
                 }
-                else
+                finally
                 {
-                    // Content fields are read only for new mails, so a known mail costs just the
-                    // lookup and one EntryID read.
-                    string entryId = (string)item.GetType().InvokeMember("EntryID",
-                        System.Reflection.BindingFlags.GetProperty, null, item, null)!;
-                    string senderName = (string)(item.GetType().InvokeMember("SenderName", System.Reflection.BindingFlags.GetProperty, null, item, null) ?? "");
-                    string senderEmail = GetSenderEmail(item);
-                    string subject = (string)(item.GetType().InvokeMember("Subject", System.Reflection.BindingFlags.GetProperty, null, item, null) ?? "");
-                    string body = GetBodyHead(item);
-                    string recipients = GetRecipients(item);
-
-                    using (var insCmd = ctx.Con.CreateCommand())
-                    {
-                        insCmd.Transaction = ctx.Tx;
-                        insCmd.CommandText = @"
-                INSERT OR IGNORE INTO mails
-                    (message_id, entry_id, store_id, received, sender, sender_email, subject, body, folder, recipient)
-                VALUES
-                    ($mid, $eid, $sid, $recv, $sender, $email, $subj, $body, $folder, $recipient);";
-                        insCmd.Parameters.Add("$mid", SqliteType.Text).Value = msgId;
-                        insCmd.Parameters.Add("$eid", SqliteType.Text).Value = entryId;
-                        insCmd.Parameters.Add("$sid", SqliteType.Text).Value = storeId;
-                        // Zero-padded 24-hour text, so string order matches time order and
-                        // idx_mails_received can serve range queries.
-                        insCmd.Parameters.Add("$recv", SqliteType.Text).Value = itemDate.ToString("yyyy-MM-dd HH:mm:ss");
-                        insCmd.Parameters.Add("$sender", SqliteType.Text).Value = senderName;
-                        insCmd.Parameters.Add("$email", SqliteType.Text).Value = senderEmail;
-                        insCmd.Parameters.Add("$subj", SqliteType.Text).Value = subject;
-                        insCmd.Parameters.Add("$body", SqliteType.Text).Value = body;
-                        insCmd.Parameters.Add("$folder", SqliteType.Text).Value = path;
-                        insCmd.Parameters.Add("$recipient", SqliteType.Text).Value = recipients;
-                        insCmd.ExecuteNonQuery();
-
-                        long newId;
-                        using (var idCmd = ctx.Con.CreateCommand())
-                        {
-                            idCmd.Transaction = ctx.Tx;
-                            // Returns the rowid just inserted on this connection; using it as the
-                            // FTS rowid ties each mails_fts row to its mails row, and
-                            // DeleteMissing deletes both by that shared id.
-                            idCmd.CommandText = "SELECT last_insert_rowid();";
-                            newId = Convert.ToInt64(idCmd.ExecuteScalar());
-                        }
-
-                        using var ftsCmd = ctx.Con.CreateCommand();
-                        ftsCmd.Transaction = ctx.Tx;
-                        ftsCmd.CommandText = @"
-                INSERT INTO mails_fts (rowid, subject, sender, sender_email, body)
-                VALUES ($rid, $subj, $sender, $email, $body);";
-                        ftsCmd.Parameters.Add("$rid", SqliteType.Integer).Value = newId;
-                        ftsCmd.Parameters.Add("$subj", SqliteType.Text).Value = subject;
-                        ftsCmd.Parameters.Add("$sender", SqliteType.Text).Value = senderName;
-                        ftsCmd.Parameters.Add("$email", SqliteType.Text).Value = senderEmail;
-                        ftsCmd.Parameters.Add("$body", SqliteType.Text).Value = body;
-                        ftsCmd.ExecuteNonQuery();
-                        added++;
-                    }
+                    // Each mail is released after its turn, however the turn ends, so a long folder
+                    // does not pile up open items.
+                    Marshal.ReleaseComObject(item);
                 }
             }
+
+            // Per-folder counts join the run totals only after the loop, and a log line appears only
+            // for folders where at least one mail was scanned.
+            ctx.Result.Scanned += scanned;
+            ctx.Result.Added += added;
+            ctx.Result.Updated += updated;
+            ctx.Result.Skipped += skipped;
+            if (scanned > 0)
+                ctx.Log($"  {path}  走査 {scanned} / 新規 {added} / 更新 {updated}");
         }
-
-        // Per-folder counts join the run totals only after the loop, and a log line appears only
-        // for folders where at least one mail was scanned.
-        ctx.Result.Scanned += scanned;
-        ctx.Result.Added += added;
-        ctx.Result.Updated += updated;
-        ctx.Result.Skipped += skipped;
-        if (scanned > 0)
-            ctx.Log($"  {path}  走査 {scanned} / 新規 {added} / 更新 {updated}");
-
-        Marshal.ReleaseComObject(items);
+        finally
+        {
+            Marshal.ReleaseComObject(items);
+        }
     }
 
     /// <summary>送信済みのメールはSentOnを使い、使えないときはReceivedTimeを使う。</summary>
