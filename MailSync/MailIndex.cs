@@ -295,15 +295,15 @@ public static class MailIndex
                         // -1 marks no match, since rowids that SQLite assigns to an INTEGER PRIMARY KEY
                         // start at 1.
                         long existingId = -1;
-                        string curEntryId = "", curStoreId = "", curFolder = "";
+                        string oldEntryId = "", oldStoreId = "", oldFolder = "";
                         using (var r = findCmd.ExecuteReader())
                         {
                             if (r.Read())
                             {
                                 existingId = r.GetInt64(0);
-                                curEntryId = r.GetString(1);
-                                curStoreId = r.GetString(2);
-                                curFolder = r.GetString(3);
+                                oldEntryId = r.GetString(1);
+                                oldStoreId = r.GetString(2);
+                                oldFolder = r.GetString(3);
                             }
                         }
 
@@ -325,11 +325,11 @@ public static class MailIndex
                                 // For the first copy in this pass, any of the three differing means the
                                 // mail moved or its store changed; only the location columns are
                                 // rewritten, and mails_fts stays as is because it holds none of them.
-                                if (firstCopy && (curEid != curEntryId || storeId != curStoreId || path != curFolder))
+                                if (firstCopy && (curEid != oldEntryId || storeId != oldStoreId || path != oldFolder))
                                 {
                                     ctx.Log($"  更新: {(string)(item.GetType().InvokeMember("Subject", System.Reflection.BindingFlags.GetProperty, null, item, null) ?? "")}" +
-                                        $" | 旧フォルダ:[{curFolder}] 新フォルダ:[{path}] | EntryID変更:{curEid != curEntryId}" +
-                                        $" | StoreID変更:{storeId != curStoreId}");
+                                        $" | 旧フォルダ:[{oldFolder}] 新フォルダ:[{path}] | EntryID変更:{curEid != oldEntryId}" +
+                                        $" | StoreID変更:{storeId != oldStoreId}");
                                     using var updCmd = ctx.Con.CreateCommand();
                                     updCmd.Transaction = ctx.Tx;
                                     updCmd.CommandText = "UPDATE mails SET entry_id = $eid, store_id = $sid, folder = $folder WHERE id = $id;";
