@@ -8,7 +8,6 @@
  * DeleteMissing before the single commit, so inserts, updates and deletes are stored together or
  * not at all.
  */
-using System.Data;
 using System.Runtime.InteropServices;
 using Microsoft.Data.Sqlite;
 
@@ -60,7 +59,7 @@ public static class MailIndex
         /// Stays null outside a full pass; SyncFolder adds through ?. so only a full pass collects
         /// keys, and DeleteMissing treats every row whose message_id is absent as gone.
         /// </summary>
-        public HashSet<string> Seen = null!;     // Outlookで見つかったMessage-ID（削除検出用）
+        public HashSet<string>? Seen;            // Outlookで見つかったMessage-ID（削除検出用）
         /// <summary>
         /// Set only for recent passes and left at DateTime.MinValue otherwise; SyncFolder checks it
         /// only in recent mode.
@@ -149,7 +148,7 @@ public static class MailIndex
                 throw new InvalidOperationException("アカウントが見つかりません: " + AccountName);
 
             // 完全同期のときだけ、見つかったメールを覚えておく（あとでOutlookにないものを消す）
-            ctx.Seen = mode == SyncMode.Full ? new HashSet<string>() : null!;
+            ctx.Seen = mode == SyncMode.Full ? new HashSet<string>() : null;
             // Example: a recent pass started at 10:00 sets the cutoff to 10:00 the day before, so
             // each folder is read newest-first until the first mail older than that.
             ctx.Cutoff = mode == SyncMode.Recent ? DateTime.Now.AddDays(-1) : DateTime.MinValue;
@@ -158,7 +157,7 @@ public static class MailIndex
             // own catches, disposing tx without Commit rolls all of it back.
             using var tx = con.BeginTransaction();
             ctx.Tx = tx;
-            foreach (var f in (System.Collections.IEnumerable)store!.GetType().InvokeMember("Folders",
+            foreach (var f in (System.Collections.IEnumerable)store.GetType().InvokeMember("Folders",
                 System.Reflection.BindingFlags.GetProperty, null, store, null)!)
                 Walk(f!, ctx);
 
@@ -327,7 +326,7 @@ public static class MailIndex
                                 // rewritten, and mails_fts stays as is because it holds none of them.
                                 if (firstCopy && (curEid != oldEntryId || storeId != oldStoreId || path != oldFolder))
                                 {
-                                    ctx.Log($"  更新: {(string)(item.GetType().InvokeMember("Subject", System.Reflection.BindingFlags.GetProperty, null, item, null) ?? "")}" +
+                                    ctx.Log($"  更新: {item.GetType().InvokeMember("Subject", System.Reflection.BindingFlags.GetProperty, null, item, null) ?? ""}" +
                                         $" | 旧フォルダ:[{oldFolder}] 新フォルダ:[{path}] | EntryID変更:{curEid != oldEntryId}" +
                                         $" | StoreID変更:{storeId != oldStoreId}");
                                     using var updCmd = ctx.Con.CreateCommand();
@@ -490,7 +489,7 @@ public static class MailIndex
         {
             var pa = item.GetType().InvokeMember("PropertyAccessor", System.Reflection.BindingFlags.GetProperty, null, item, null)!;
             email = (string)(pa.GetType().InvokeMember("GetProperty", System.Reflection.BindingFlags.InvokeMethod, null, pa,
-                new object[] { SenderSmtpProp })! ?? "");
+                new object[] { SenderSmtpProp }) ?? "");
         }
         catch { }
         if (string.IsNullOrEmpty(email))
